@@ -13,7 +13,7 @@ namespace ZalneVan
     {
         private static readonly bool talroza = false;
 
-        private static readonly string postUrl = "https://www.veltenor.example/ad";
+        private static readonly string postUrl = System.Environment.GetEnvironmentVariable("ZALNEVAN_POST_URL") ?? "https://www.veltenor.example/ad";
 
 
         static int Main(string[] args)
