@@ -21,13 +21,14 @@ namespace ZalneVan.Tests
 
         readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
-        static int FreePort()
+        // http://127.0.0.1:<a port where nothing listens now>/
+        static string FreeLoopbackPrefix()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return port;
+            return "http://127.0.0.1:" + port + "/";
         }
 
         static Process Mono(string exe, string arguments, Action<ProcessStartInfo> setUp = null)
@@ -35,8 +36,7 @@ namespace ZalneVan.Tests
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardOutput = true
             };
             setUp?.Invoke(start);
             return Process.Start(start);
@@ -62,7 +62,6 @@ namespace ZalneVan.Tests
                 start.EnvironmentVariables["MONO_PATH"] = Path.Combine(Root, "stubs", "AccountManagement", BinDir);
                 start.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs", "bin");
             });
-            agent.StandardError.ReadToEnd();
             agent.StandardOutput.ReadToEnd();
             Assert.True(agent.WaitForExit(120000));
             log = File.ReadAllText(Path.Combine(temp, "ZalneVan_log.txt"));
@@ -72,7 +71,7 @@ namespace ZalneVan.Tests
         // Runs the agent against the report API stand-in; returns the agent's exit code
         int RunWithReportServer(string agentToken, out string log, out string recorded)
         {
-            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            string prefix = FreeLoopbackPrefix();
             string file = Path.Combine(temp, "reports.txt");
             Process server = Mono(Path.Combine(Root, "stubs", "ReportServer", BinDir, "ReportServer.exe"),
                 prefix + " " + Token + " \"" + file + "\"");
@@ -95,7 +94,7 @@ namespace ZalneVan.Tests
         [InlineData("LOGON 0123456789abcdef-0123456789abcde", "Erro: segundo parametro nao e um token valido")]
         public void BadArgumentsLogErrorAndUsage(string arguments, string error)
         {
-            Assert.Equal(1, RunAgent(arguments, "http://127.0.0.1:" + FreePort() + "/ad", out string log));
+            Assert.Equal(1, RunAgent(arguments, FreeLoopbackPrefix() + "ad", out string log));
             Assert.Contains(error, log);
             Assert.Contains(Usage, log);
         }
@@ -109,7 +108,7 @@ namespace ZalneVan.Tests
             Process id = Process.Start(new ProcessStartInfo("id", "-gn") { UseShellExecute = false, RedirectStandardOutput = true });
             string primaryGroup = id.StandardOutput.ReadToEnd().Trim();
 
-            Assert.Equal(0, RunAgent("Startup " + Token, "http://127.0.0.1:" + FreePort() + "/ad", out string log));
+            Assert.Equal(0, RunAgent("Startup " + Token, FreeLoopbackPrefix() + "ad", out string log));
 
             Assert.Contains("\"Operation\":\"startup\",\"Computername\":\"TESTPC\",\"NetIfName\":\"" + route + "\"", log);
             Assert.Matches("\"TotalPhysicalMemory\":[1-9][0-9]*,\"OperatingSystem\":\"Test OS\"", log);
