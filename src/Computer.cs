@@ -53,7 +53,7 @@ namespace ZalneVan
                 // Computer IPv4 Address
                 foreach (UnicastIPAddressInformation addr in bestInterface.GetIPProperties().UnicastAddresses.ToList())
                 {
-                    if (addr.Address.AddressFamily.ToString() == "InterNetwork")
+                    if (addr.Address.AddressFamily.ToString() == "InterNetwork" && !ipAddressStuff.ContainsKey("Address"))
                     {
                         ipAddressStuff.Add("Address", addr.Address.ToString());
                         ipAddressStuff.Add("Mask", addr.IPv4Mask.ToString());
@@ -143,9 +143,11 @@ namespace ZalneVan
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch
             {

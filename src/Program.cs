@@ -208,22 +208,26 @@ namespace ZalneVan
                 Stream requestStream = request.GetRequestStream();
 
                 // Send the POST data we set above
-                requestStream.Write(postBytes, 0, postBytes.Length);
-                requestStream.Close();
+                using (requestStream)
+                {
+                    requestStream.Write(postBytes, 0, postBytes.Length);
+                }
 
                 // Get a response
-                var response = request.GetResponse();
-                Logger.Log("HTTP Response Status: " + ((HttpWebResponse)response).StatusCode + " " + ((HttpWebResponse)response).StatusDescription);
+                using (var response = request.GetResponse())
+                {
+                    Logger.Log("HTTP Response Status: " + ((HttpWebResponse)response).StatusCode + " " + ((HttpWebResponse)response).StatusDescription);
 
-                // Get the response stream
-                requestStream = response.GetResponseStream();
-                StreamReader responseStream = new StreamReader(requestStream);
-                string responseData = responseStream.ReadToEnd();
-                Logger.Log("HTTP Response Content: " + responseData);
+                    // Get the response stream
+                    requestStream = response.GetResponseStream();
+                    StreamReader responseStream = new StreamReader(requestStream);
+                    string responseData = responseStream.ReadToEnd();
+                    Logger.Log("HTTP Response Content: " + responseData);
 
-                responseStream.Close();
-                requestStream.Close();
-                response.Close();
+                    responseStream.Close();
+                    requestStream.Close();
+                    response.Close();
+                }
             }
             catch (Exception e)
             {

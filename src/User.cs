@@ -30,8 +30,8 @@ namespace ZalneVan
                         Logger.Log(string.Format("Contatando AD tentativa #{0}", i));
                         // Fetch domain user properties from AD
                         using (PrincipalContext ctx = new PrincipalContext(ContextType.Domain))
+                        using (UserPrincipal user = UserPrincipal.Current)
                         {
-                            UserPrincipal user = UserPrincipal.Current;
                             if (user != null)
                             {
                                 this.DisplayName = user.DisplayName;
@@ -39,10 +39,15 @@ namespace ZalneVan
                                 this.EmailAddress = user.EmailAddress;
 
                                 List<string> groups = new List<string>();
-                                var result = user.GetAuthorizationGroups();
-                                foreach (GroupPrincipal group in result)
+                                using (var result = user.GetAuthorizationGroups())
                                 {
-                                    groups.Add(group.SamAccountName);
+                                    foreach (GroupPrincipal group in result)
+                                    {
+                                        using (group)
+                                        {
+                                            groups.Add(group.SamAccountName);
+                                        }
+                                    }
                                 }
 
                                 if (groups != null)

@@ -23,11 +23,15 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public abstract class Principal
+    public abstract class Principal : IDisposable
     {
         public string SamAccountName { get; protected set; }
         public string DisplayName { get; protected set; }
         public string Description { get; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class GroupPrincipal : Principal
@@ -75,7 +79,7 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class PrincipalSearchResult<T> : IEnumerable<T>
+    public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
     {
         private readonly List<T> results;
 
@@ -92,6 +96,10 @@ namespace System.DirectoryServices.AccountManagement
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             return this.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
