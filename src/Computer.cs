@@ -95,14 +95,13 @@ namespace ZalneVan
             }
 
             // Computer Installed Physical Memory in GB
-            double totalMb = double.Parse(new ComputerInfo().TotalPhysicalMemory.ToString());
+            double totalMb = new ComputerInfo().TotalPhysicalMemory;
             totalMb = totalMb / 1024 / 1024 / 1024;
             totalMb = Math.Round(totalMb, MidpointRounding.AwayFromZero);
             this.TotalPhysicalMemory = (int)totalMb;
 
             // Computer OS Name
-            string regKeyProduct = RegistryHKLMGetString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName");
-            this.OperatingSystem = regKeyProduct;
+            this.OperatingSystem = RegistryHKLMGetString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName");
         }
 
         // Get Network Interface by Index

@@ -8,11 +8,8 @@ namespace ZalneVan
     {
         public Meta()
         {
-            string myVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string myFile = Assembly.GetEntryAssembly().Location.ToString();
-
-            this.MyVersion = myVersion;
-            this.MyFile = myFile;
+            this.MyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            this.MyFile = Assembly.GetEntryAssembly().Location;
         }
 
         public string MyVersion { get; }

@@ -76,7 +76,7 @@ namespace ZalneVan
             }
             else
             {
-                string myip = Regex.Replace(thisComputer.NetIfIpAddresses["Address"].ToString(), "([0-9]+).([0-9]+).([0-9]+).([0-9]+)", "$1.$2.$3");
+                string myip = Regex.Replace(thisComputer.NetIfIpAddresses["Address"], "([0-9]+).([0-9]+).([0-9]+).([0-9]+)", "$1.$2.$3");
 
                 switch (myip)
                 {
