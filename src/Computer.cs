@@ -95,10 +95,10 @@ namespace ZalneVan
             }
 
             // Computer Installed Physical Memory in GB
-            double totalMb = new ComputerInfo().TotalPhysicalMemory;
-            totalMb = totalMb / 1024 / 1024 / 1024;
-            totalMb = Math.Round(totalMb, MidpointRounding.AwayFromZero);
-            this.TotalPhysicalMemory = (int)totalMb;
+            double totalMemory = new ComputerInfo().TotalPhysicalMemory;
+            totalMemory = totalMemory / 1024 / 1024 / 1024;
+            totalMemory = Math.Round(totalMemory, MidpointRounding.AwayFromZero);
+            this.TotalPhysicalMemory = (int)totalMemory;
 
             // Computer OS Name
             this.OperatingSystem = RegistryHKLMGetString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName");

@@ -172,8 +172,8 @@ namespace ZalneVan
 
             meta.Token = token;
 
-            AgentReport<Computer, User, Meta> thisResponse = new AgentReport<Computer, User, Meta>(thisComputer, thisUser, meta);
-            string jsonData = new JavaScriptSerializer().Serialize(thisResponse);
+            AgentReport<Computer, User, Meta> thisReport = new AgentReport<Computer, User, Meta>(thisComputer, thisUser, meta);
+            string jsonData = new JavaScriptSerializer().Serialize(thisReport);
             Logger.Log(string.IsNullOrEmpty(token) ? jsonData : jsonData.Replace(token, "********"));
 
             ApiPost(postUrl, token, jsonData);
@@ -219,13 +219,13 @@ namespace ZalneVan
                     Logger.Log("HTTP Response Status: " + ((HttpWebResponse)response).StatusCode + " " + ((HttpWebResponse)response).StatusDescription);
 
                     // Get the response stream
-                    requestStream = response.GetResponseStream();
-                    StreamReader responseStream = new StreamReader(requestStream);
-                    string responseData = responseStream.ReadToEnd();
+                    Stream responseStream = response.GetResponseStream();
+                    StreamReader responseReader = new StreamReader(responseStream);
+                    string responseData = responseReader.ReadToEnd();
                     Logger.Log("HTTP Response Content: " + responseData);
 
+                    responseReader.Close();
                     responseStream.Close();
-                    requestStream.Close();
                     response.Close();
                 }
             }
