@@ -226,7 +226,6 @@ namespace ZalneVan
 
                     responseReader.Close();
                     responseStream.Close();
-                    response.Close();
                 }
             }
             catch (Exception e)
